@@ -228,6 +228,9 @@ namespace bririlin.unity.io {
 			} else {
 				BririlinPlugin.PutPreference (fileName, new byte[0]);
 			}
+			if (listener_ != null) {
+				listener_.RecordAdded (this, id);
+			}
 			return id;
 		}
 		
@@ -287,6 +290,9 @@ namespace bririlin.unity.io {
 				storage_.Write (fileName, combine);
 			} else {
 				BririlinPlugin.PutPreference (fileName, combine);
+			}
+			if (listener_ != null) {
+				listener_.RecordChanged (this, rcId);
 			}
 		}
 		
@@ -378,6 +384,9 @@ namespace bririlin.unity.io {
 			} else {
 				BririlinPlugin.RemovePreference (fileName);
 			}
+			if (listener_ != null) {
+				listener_.RecordDeleted (this, num - 1);
+			}
 		}
 		
 		/**
@@ -389,6 +398,7 @@ namespace bririlin.unity.io {
 				return;
 			}
 			
+			int num = GetNumRecords ();
 			if (!usePreference_) {
 				var files = storage_.GetFiles ();
 				foreach (var file in files) {
@@ -401,6 +411,9 @@ namespace bririlin.unity.io {
 				foreach (var key in keys) {
 					BririlinPlugin.RemovePreference (key);
 				}
+			}
+			for (int i = 0; listener_ != null && i < num; i++) {
+				listener_.RecordDeleted (this, i);
 			}
 		}
 		

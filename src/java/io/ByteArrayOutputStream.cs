@@ -1,0 +1,9 @@
+using System.IO;
+
+namespace java.io {
+	public class ByteArrayOutputStream : MemoryStream {
+		public byte[] ToByteArray () {
+			return ToArray ();
+		}
+	}
+}

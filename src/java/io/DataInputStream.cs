@@ -1,0 +1,5 @@
+namespace java.io {
+	// ScratchPadの戻り値の型のみ
+	public class DataInputStream {
+	}
+}
