@@ -48,9 +48,8 @@ namespace bririlin.unity.io {
 				}
 				// 先頭8バイトは残りのCRC64(ビッグエンディアン)
 				if (check) {
-					var body = new byte[Math.Max (data.Length - CRC_SIZE, 0)];
-					Array.Copy (data, CRC_SIZE, body, 0, body.Length);
-					if (data.Length < CRC_SIZE || CRC64.GetValue (body) != EncodeUtil.ByteAryToLong (data, true)) {
+					var body = data.Length < CRC_SIZE ? null : data.AsSpan (CRC_SIZE).ToArray ();
+					if (body == null || CRC64.GetValue (body) != EncodeUtil.ByteAryToLong (data, true)) {
 						return SetError (Http.HTTP_NG, "checksum error", url);
 					}
 					data = body;

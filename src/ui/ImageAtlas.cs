@@ -81,18 +81,15 @@ namespace bririlin.unity.ui {
 		// 画素を画像に戻してアトラスから外す
 		public void AtlasToImage (Image image) {
 			AtlasRegion region;
-			if (!regions_.TryGetValue (image, out region)) {
-				return;
+			if (regions_.TryGetValue (image, out region)) {
+				HandBack (region, image_.image_.GetPixels32 ());
 			}
-			if (region.Valid && image.image_ == null) {
-				image.image_ = NewTexture (region.Width, region.Height, GetPixels (region));
-			}
-			RemoveAtlas (image);
 		}
 
 		public void AtlasToImages () {
-			foreach (var image in regions_.Keys.ToList ()) {
-				AtlasToImage (image);
+			var pixels = image_.image_.GetPixels32 ();
+			foreach (var region in regions_.Values.ToList ()) {
+				HandBack (region, pixels);
 			}
 		}
 
@@ -115,16 +112,17 @@ namespace bririlin.unity.ui {
 		// 残っている領域を高い順に詰め直す
 		public void Compaction () {
 			var regions = regions_.Values.Where (r => r.Valid).OrderByDescending (r => r.Height).ToList ();
-			var pixels = regions.Select (GetPixels).ToList ();
+			var all = image_.image_.GetPixels32 ();
 			Array.Clear (heightMap_, 0, heightMap_.Length);
-			for (int i = 0; i < regions.Count; i++) {
-				if (!FindPlace (regions[i])) {
-					regions[i].Image.image_ = NewTexture (regions[i].Width, regions[i].Height, pixels[i]);
-					RemoveAtlas (regions[i].Image);
+			foreach (var region in regions) {
+				var pixels = GetPixels (all, region);
+				// 入らなければ元の場所の画素を画像に戻す
+				if (!FindPlace (region)) {
+					HandBack (region, all);
 					continue;
 				}
-				Occupy (regions[i]);
-				image_.image_.SetPixels32 (regions[i].X, regions[i].Y, regions[i].Width, regions[i].Height, pixels[i]);
+				Occupy (region);
+				image_.image_.SetPixels32 (region.X, region.Y, region.Width, region.Height, pixels);
 			}
 			Apply ();
 		}
@@ -244,8 +242,15 @@ namespace bririlin.unity.ui {
 			}
 		}
 
-		private Color32[] GetPixels (AtlasRegion region) {
-			var all = image_.image_.GetPixels32 ();
+		// allはアトラス全体の画素
+		private void HandBack (AtlasRegion region, Color32[] all) {
+			if (region.Valid && region.Image.image_ == null) {
+				region.Image.image_ = NewTexture (region.Width, region.Height, GetPixels (all, region));
+			}
+			RemoveAtlas (region.Image);
+		}
+
+		private Color32[] GetPixels (Color32[] all, AtlasRegion region) {
 			var result = new Color32[region.Width * region.Height];
 			for (int j = 0; j < region.Height; j++) {
 				Array.Copy (all, (region.Y + j) * image_.GetWidth () + region.X, result, j * region.Width, region.Width);
