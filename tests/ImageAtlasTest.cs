@@ -35,6 +35,7 @@ namespace bririlin.tests {
 			manager_.CreateImageAtlas (0);
 			manager_.SetEnable (false);
 			Assert.Equal (Image.Result.NG, image.SetImageAtlasId (0));
+			manager_.ImageToAtlas (9, 64, new Image[] { image }, "a.png,0,0,8,8");
 			Assert.Empty (manager_.GetAtlas (0).regions_);
 		}
 

@@ -59,6 +59,7 @@ namespace bririlin.tests {
 			Assert.Equal (2, rs.GetNumRecords ());
 			rs.RemoveAllRecord ();
 			Assert.Equal (0, rs.GetNumRecords ());
+			Assert.Equal (new byte[] { 1 }, RecordStore.ReadRecord (2, 9));
 		}
 
 		[Fact]
@@ -77,6 +78,8 @@ namespace bririlin.tests {
 			Assert.Equal (new byte[] { 1 }, rs.ReadRecord (0));
 			Assert.Equal (9, rs.GetRecordSize (1));
 			Assert.Empty (Directory.GetFiles (Application.persistentDataPath));
+			RecordStore.OpenRecordStore (1).RemoveAllRecord ();
+			Assert.Equal (2, rs.GetNumRecords ());
 
 			RecordStore.SetPreferenceMode (false);
 			RecordStore.PreferencesToFile ();

@@ -402,14 +402,16 @@ namespace bririlin.unity.io {
 			if (!usePreference_) {
 				var files = storage_.GetFiles ();
 				foreach (var file in files) {
-					storage_.Delete (file);
+					if (file.CharAt (0) == '0' + rsId_) {
+						storage_.Delete (file);
+					}
 				}
 			} else {
-				// In preference mode this removes every preference key, not just those of this
-				// store.
 				var keys = BririlinPlugin.GetPreferenceKeys ();
 				foreach (var key in keys) {
-					BririlinPlugin.RemovePreference (key);
+					if (key.CharAt (0) == '0' + rsId_) {
+						BririlinPlugin.RemovePreference (key);
+					}
 				}
 			}
 			for (int i = 0; listener_ != null && i < num; i++) {

@@ -246,6 +246,9 @@ namespace bririlin.unity.ui {
 			ImageToAtlas(id, 1, size, images, hint);
 		}
 		public void ImageToAtlas (int id, int max, int size, Image[] images, string hint=null) {
+			if(!enable_) {
+				return;
+			}
 			LockApply = true;
 			try {
 				int end = id+max-1;
