@@ -120,7 +120,7 @@ namespace bririlin.unity.io
 		/// </returns>
 		public static byte[][] Connect (string url, byte[] send, bool check, bool split)
 		{
-			var httpObject = MakeHttp ();
+			var httpThread = MakeHttp ();
 			try
 			{
 // 開発モードでUIスレッドで通信した場合警告を出す
@@ -134,18 +134,18 @@ namespace bririlin.unity.io
 #endif
 				// HTTP通信中に中断された場合、retry処理中にも例外が飛んでくるため
 				// ここでは例外処理を行わない.上位で再度リトライ処理を行うため
-				return httpObject.http_.Connect (url, send, check, split);
+				return httpThread.http_.Connect (url, send, check, split);
 			}
 			finally
 			{
 				// スレッドセーフ対応
 				lock ( lock_ )
 				{
-					httpThreads_.Remove( httpObject );
-					httpThreads_.Insert( 0, httpObject );
+					httpThreads_.Remove( httpThread );
+					httpThreads_.Insert( 0, httpThread );
 				}
 				
-				httpObject.connect_ = false;
+				httpThread.connect_ = false;
 			}
 		}
 		
@@ -157,13 +157,13 @@ namespace bririlin.unity.io
 			// スレッドセーフ対応
 			lock ( lock_ )
 			{
-				foreach( var httpObject in httpThreads_ )
+				foreach( var httpThread in httpThreads_ )
 				{
 					try
 					{
-						if( httpObject.connect_ )
+						if( httpThread.connect_ )
 						{
-							httpObject.http_.Interrupt();
+							httpThread.http_.Interrupt();
 						}
 					}
 					catch {}
@@ -188,13 +188,13 @@ namespace bririlin.unity.io
 		/// </remarks>
 		public static int GetErrorCode ()
 		{
-			var httpObject = GetHttp ();
-			if (httpObject == null)
+			var httpThread = GetHttp ();
+			if (httpThread == null)
 			{
 				return HTTP_OK;
 			}
 			
-			return httpObject.http_.GetErrorCode ();
+			return httpThread.http_.GetErrorCode ();
 		}
 		
 		/// <summary>
@@ -205,13 +205,13 @@ namespace bririlin.unity.io
 		/// </returns>
 		public static string GetErrorText ()
 		{
-			var httpObject = GetHttp ();
-			if (httpObject == null)
+			var httpThread = GetHttp ();
+			if (httpThread == null)
 			{
 				return "";
 			}
 			
-			return httpObject.http_.GetErrorText ();
+			return httpThread.http_.GetErrorText ();
 		}
 
 		/// <summary>
@@ -222,13 +222,13 @@ namespace bririlin.unity.io
 		/// </returns>
 		public static string GetErrorText2 ()
 		{
-			var httpObject = GetHttp ();
-			if (httpObject == null)
+			var httpThread = GetHttp ();
+			if (httpThread == null)
 			{
 				return "";
 			}
 			
-			return httpObject.http_.GetErrorText2 ();
+			return httpThread.http_.GetErrorText2 ();
 		}
 
 		/// <summary>
@@ -239,13 +239,13 @@ namespace bririlin.unity.io
 		/// </returns>
 		public static string GetErrorUrl ()
 		{
-			var httpObject = GetHttp ();
-			if (httpObject == null)
+			var httpThread = GetHttp ();
+			if (httpThread == null)
 			{
 				return "";
 			}
 			
-			return httpObject.http_.GetErrorUrl ();
+			return httpThread.http_.GetErrorUrl ();
 		}
 		
 		/// <summary>
@@ -266,13 +266,13 @@ namespace bririlin.unity.io
 		/// </remarks>
 		public static int PopErrorCode ()
 		{
-			var httpObject = GetHttp ();
-			if (httpObject == null)
+			var httpThread = GetHttp ();
+			if (httpThread == null)
 			{
 				return HTTP_OK;
 			}
 			
-			return httpObject.http_.PopErrorCode ();
+			return httpThread.http_.PopErrorCode ();
 		}
 		
 		/// <summary>
@@ -284,13 +284,13 @@ namespace bririlin.unity.io
 		/// メソッド利用により、同一メソッドは引き続き利用できなくなりますのでご注意下さい。
 		public static string PopErrorText ()
 		{
-			var httpObject = GetHttp ();
-			if (httpObject == null)
+			var httpThread = GetHttp ();
+			if (httpThread == null)
 			{
 				return "";
 			}
 			
-			return httpObject.http_.PopErrorText ();
+			return httpThread.http_.PopErrorText ();
 		}
 		
 		/// <summary>
@@ -302,13 +302,13 @@ namespace bririlin.unity.io
 		/// メソッド利用により、同一メソッドは引き続き利用できなくなりますのでご注意下さい。
 		public static string PopErrorUrl ()
 		{
-			var httpObject = GetHttp ();
-			if (httpObject == null)
+			var httpThread = GetHttp ();
+			if (httpThread == null)
 			{
 				return "";
 			}
 			
-			return httpObject.http_.PopErrorUrl ();
+			return httpThread.http_.PopErrorUrl ();
 		}
 		
 		/// <summary>
@@ -328,8 +328,8 @@ namespace bririlin.unity.io
 				HttpThread result = null;
 				for( int i = 0; i < httpThreads_.Count; i++ )
 				{
-					HttpThread httpObject = httpThreads_[ i ];
-					if( httpObject.thread_ != currentThread )
+					HttpThread httpThread = httpThreads_[ i ];
+					if( httpThread.thread_ != currentThread )
 					{
 						continue;
 					}
@@ -337,10 +337,10 @@ namespace bririlin.unity.io
 					if( i != 0 )
 					{
 						httpThreads_.RemoveAt( i );
-						httpThreads_.Insert( 0, httpObject );
+						httpThreads_.Insert( 0, httpThread );
 					}
 					
-					result = httpObject;
+					result = httpThread;
 					break;
 				}
 				
@@ -405,10 +405,10 @@ namespace bririlin.unity.io
 				// 過去に通信が行われていた場合は終了しているスレッドを返す
 				for( int i = 0; i < httpThreads_.Count; i++ )
 				{
-					HttpThread http = httpThreads_[ i ];
-					if( !http.connect_ )
+					HttpThread httpThread = httpThreads_[ i ];
+					if( !httpThread.connect_ )
 					{
-						return http;
+						return httpThread;
 					}
 				}
 				
