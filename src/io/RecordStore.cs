@@ -182,9 +182,9 @@ namespace bririlin.unity.io {
 				var key = (string)datas [i] [0];
 				var value = (byte[])datas [i] [1];
 				
-				var value1 = Int32.Parse (key);
-				var rsId = value1 / 1000;
-				var rcId = value1 % 1000;
+				var number = Int32.Parse (key);
+				var rsId = number / 1000;
+				var rcId = number % 1000;
 				RecordStore rs = null;
 				try {
 					rs = new RecordStore (rsId);
@@ -268,17 +268,17 @@ namespace bririlin.unity.io {
 			
 			// Only data[0] is stored; any further parts of the array are ignored. The caller's
 			// array slot is nulled, so callers must not reuse data[0] after this call.
-			byte[] data1 = data [0];
+			byte[] payload = data [0];
 			data [0] = null;
 			data = null;
 			
 			// Combinate bytes
-			var combine = new byte[data1.Length + CRC_SIZE];
+			var combine = new byte[payload.Length + CRC_SIZE];
 			// Layout is an 8-byte CRC64 of the payload followed by the payload. The whole buffer
 			// is then encoded in place, so the checksum is encrypted along with the data.
 			// ReadRecord reverses exactly this order.
-			EncodeUtil.LongToByteAry (CRC64.GetValue (data1), true).CopyTo (combine, 0);
-			data1.CopyTo (combine, CRC_SIZE);
+			EncodeUtil.LongToByteAry (CRC64.GetValue (payload), true).CopyTo (combine, 0);
+			payload.CopyTo (combine, CRC_SIZE);
 			
 			if (encryptionKey_ != null) {
 				Encrypter.Encode (combine, encryptionKey_);
@@ -305,7 +305,6 @@ namespace bririlin.unity.io {
 				return true;
 			}
 			
-			var app = IApplication.GetCurrentApp ();
 			string fileName = RecordStore.GetFileName (this.rsId_, rcId);
 			if (!usePreference_) {
 				return storage_.Exists (fileName);
@@ -326,7 +325,6 @@ namespace bririlin.unity.io {
 				return data;
 			}
 			
-			var app = IApplication.GetCurrentApp ();
 			string fileName = RecordStore.GetFileName (this.rsId_, rcId);
 			byte[] combine = null;
 			if (!usePreference_) {
@@ -352,16 +350,16 @@ namespace bririlin.unity.io {
 			var crc = EncodeUtil.ByteAryToLong (combine, true);
 			// Assumes the decoded buffer is at least CRC_SIZE bytes. A shorter non-empty record
 			// makes the length negative and throws here instead of failing the checksum.
-			var data2 = new byte[combine.Length - CRC_SIZE];
-			Array.Copy (combine, CRC_SIZE, data2, 0, data2.Length);
+			var payload = new byte[combine.Length - CRC_SIZE];
+			Array.Copy (combine, CRC_SIZE, payload, 0, payload.Length);
 			combine = null;
 			
 			// A mismatch means the stored bytes were altered or were decoded with a different key.
 			// It throws IllegalFileException rather than returning partial data.
-			if (CRC64.GetValue (data2) != crc) {
+			if (CRC64.GetValue (payload) != crc) {
 				throw new IllegalFileException ();
 			}
-			return data2;
+			return payload;
 		}
 		
 		/**
@@ -446,7 +444,6 @@ namespace bririlin.unity.io {
 			if ( rsId_ == 1 && resourceFiles_ != null) {
 				return 0;
 			}
-			var app = IApplication.GetCurrentApp ();
 			int result = 0;
 			string[] files = null;
 			if (!usePreference_) {
