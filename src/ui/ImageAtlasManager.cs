@@ -177,8 +177,8 @@ namespace bririlin.unity.ui {
 		public void SavePng () {
 			// The atlas folder is cleared on every call, so only the atlases written by this call
 			// remain.
-			Storage.Delete(1, "atlas/");
-			Storage.Write(1, false, "atlas/", null);
+			Storage.Delete(StorageType.TYPE_01_DOCUMENTS, "atlas/");
+			Storage.Write(StorageType.TYPE_01_DOCUMENTS, false, "atlas/", null);
 			foreach(ImageAtlas atlas in imageAtlas_) {
 				if(atlas != null && atlas.regions_.Count > 0) {
 					SavePng(atlas);
@@ -186,8 +186,8 @@ namespace bririlin.unity.ui {
 			}
 		}
 		public void SavePng (int id) {
-			Storage.Delete(1, "atlas/");
-			Storage.Write(1, false, "atlas/", null);
+			Storage.Delete(StorageType.TYPE_01_DOCUMENTS, "atlas/");
+			Storage.Write(StorageType.TYPE_01_DOCUMENTS, false, "atlas/", null);
 			if(id >= imageAtlas_.Count) {
 				return;
 			}
@@ -198,9 +198,9 @@ namespace bririlin.unity.ui {
 		}
 		private void SavePng (ImageAtlas atlas) {
 			string folder = "atlas/"+atlas.GetImage().GetName();
-			Storage.Write(1, false, folder+".png", atlas.GetPng(true));
-			Storage.Write(1, false, folder+"_check.png", atlas.GetPng(false));
-			Storage.Write(1, false, folder+".txt", Encoding.UTF8.GetBytes(atlas.GetHint()));
+			Storage.Write(StorageType.TYPE_01_DOCUMENTS, false, folder+".png", atlas.GetPng(true));
+			Storage.Write(StorageType.TYPE_01_DOCUMENTS, false, folder+"_check.png", atlas.GetPng(false));
+			Storage.Write(StorageType.TYPE_01_DOCUMENTS, false, folder+".txt", Encoding.UTF8.GetBytes(atlas.GetHint()));
 			{ // Hintで無効なイメージを追加する
 				string over = "";
 				foreach(ImageAtlas.AtlasRegion region in atlas.regions_.Values) {
@@ -212,29 +212,29 @@ namespace bririlin.unity.ui {
 					}
 				}
 				if(over.Length > 0) {
-					Storage.Write(1, false, folder+"_over.txt", Encoding.UTF8.GetBytes(over));
+					Storage.Write(StorageType.TYPE_01_DOCUMENTS, false, folder+"_over.txt", Encoding.UTF8.GetBytes(over));
 				}
 			}
 			{ // サイズとファイル名が一致するものを列挙する
-				Dictionary<string,int> ckdic = new Dictionary<string,int>();
-				string ckstr = "";
+				Dictionary<string,int> counts = new Dictionary<string,int>();
+				string duplicates = "";
 				foreach(ImageAtlas.AtlasRegion region in atlas.regions_.Values) {
 					if(region.Image.GetFullName() != null && region.Image.GetFullName().Length > 0) {
-						string str = region.Image.GetFullName()+","+region.Width+","+region.Height;
-						if(ckdic.ContainsKey(str)) {
+						string key = region.Image.GetFullName()+","+region.Width+","+region.Height;
+						if(counts.ContainsKey(key)) {
 							// Each name and size pair is listed once, when its count reaches two.
 							// Three regions "a.png" at 32x32 give one line, "a.png (32x32)".
-							if(ckdic[str] == 1) {
-								ckstr += region.Image.GetFullName()+" ("+region.Width+"x"+region.Height+")\n";
+							if(counts[key] == 1) {
+								duplicates += region.Image.GetFullName()+" ("+region.Width+"x"+region.Height+")\n";
 							}
-							ckdic[str]++;
+							counts[key]++;
 						} else {
-							ckdic[str] = 1;
+							counts[key] = 1;
 						}
 					}
 				}
-				if(ckstr.Length > 0) {
-					Storage.Write(1, false, folder+"_重複.txt", Encoding.UTF8.GetBytes(ckstr));
+				if(duplicates.Length > 0) {
+					Storage.Write(StorageType.TYPE_01_DOCUMENTS, false, folder+"_重複.txt", Encoding.UTF8.GetBytes(duplicates));
 				}
 			}
 		}
